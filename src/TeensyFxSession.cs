@@ -52,7 +52,7 @@ namespace VectorM5Homing
         ///  5. Démarre le thread keep-alive à 30 Hz ('T' + 10 octets).
         ///  6. Rampe linéaire M1-M4 → 32767 sur 3 s, M5 figé.
         /// </summary>
-        public void Activate(Action<string> progress)
+        public void Activate(Action<string> progress, int heaveTarget = CenterPos)
         {
             if (_disposed) throw new ObjectDisposedException(nameof(TeensyFxSession));
             if (IsActive)
@@ -96,12 +96,12 @@ namespace VectorM5Homing
             _keepaliveThread.Start();
 
             progress?.Invoke(
-                $"Montée du simu : rampe M1-M4 vers {CenterPos} sur {RampDurationS:F1} s " +
+                $"Montée du simu : rampe M1-M4 vers {heaveTarget} sur {RampDurationS:F1} s " +
                 $"(M5 figé à {current[4]})…");
             int[] heavesStart = new int[] { current[0], current[1], current[2], current[3] };
-            RampHeavesTo(heavesStart, CenterPos);
+            RampHeavesTo(heavesStart, heaveTarget);
 
-            progress?.Invoke($"✓ Heaves centrés à {CenterPos}. Système en charge, keep-alive à {KeepaliveRateHz} Hz.");
+            progress?.Invoke($"✓ Heaves centrés à {heaveTarget}. Système en charge, keep-alive à {KeepaliveRateHz} Hz.");
         }
 
         /// <summary>
@@ -156,6 +156,15 @@ namespace VectorM5Homing
             }
             ClosePort();
             progress?.Invoke("✓ Système désactivé.");
+        }
+
+        /// <summary>Rampe M1-M4 de leur cible courante vers targetPos (session active seulement).</summary>
+        public void MoveHeavesTo(int targetPos)
+        {
+            if (!IsActive) return;
+            int[] heavesStart;
+            lock (_targetLock) { heavesStart = new int[] { _target[0], _target[1], _target[2], _target[3] }; }
+            RampHeavesTo(heavesStart, targetPos);
         }
 
         // ---------- Keep-alive thread loop ----------
