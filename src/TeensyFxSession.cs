@@ -139,6 +139,7 @@ namespace VectorM5Homing
             }
 
             // Coupe le keep-alive APRES la rampe : M5 reste figé pendant la descente
+            Thread.Sleep(2000 / KeepaliveRateHz); // laisse partir le dernier pas 'T' (cible au sol)
             progress?.Invoke("Arrêt keep-alive…");
             _keepaliveEnabled = false;
             try { _keepaliveThread?.Join(500); } catch { }
