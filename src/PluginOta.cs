@@ -40,7 +40,8 @@ namespace VectorM5Homing
                 info.DllUrl = new Uri(new Uri(ManifestUrl), (string)m["dllUrl"]).ToString();
                 info.Sha256 = (string)m["sha256"];
                 info.Notes = (string)m["notes"];
-                Version latest = Version.Parse(info.LatestVersion);
+                Version v = Version.Parse(info.LatestVersion);
+                var latest = new Version(v.Major, v.Minor, Math.Max(0, v.Build), Math.Max(0, v.Revision));
                 int cmp = Running.CompareTo(latest);
                 info.Available = cmp < 0;
                 IsDevBuild = cmp > 0;
