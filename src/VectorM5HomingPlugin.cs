@@ -5,18 +5,21 @@ using System.IO.Ports;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Controls;
+using System.Windows.Media;
 using SimHub.Plugins;
 using VectorM5Homing.Conformity;
 using VectorM5Homing.EventLog;
 using VectorM5Homing.Modbus;
 using VectorM5Homing.SessionStatistics;
+using VectorM5Homing.UI;
 
 namespace VectorM5Homing
 {
     [PluginName("V-TRAX")]
     [PluginAuthor("V-TRAX")]
     [PluginDescription("Vérins Vector M5 : polling Modbus, statistiques de session, box Teensy")]
-    public class VectorM5HomingPlugin : IPlugin
+    public class VectorM5HomingPlugin : IPlugin, IWPFSettingsV2
     {
         // Paramètre C0A.00 : adresse esclave Modbus du driver (groupe communication).
         public const ushort ModbusAddressParam = 0x0A00;
@@ -108,6 +111,10 @@ namespace VectorM5Homing
             EventLogger.Log(EventLevel.Info, EventCategory.System, "System", "Arrêt du plugin");
             SaveSettings();
         }
+
+        public Control GetWPFSettingsControl(PluginManager pluginManager) => new SettingsControl(this);
+        public ImageSource PictureIcon => null;
+        public string LeftMenuTitle => "V-TRAX";
 
         public void SaveSettings()
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Threading.Tasks;
 using System.Windows;
@@ -13,6 +14,11 @@ namespace VectorM5Homing.UI
     /// </summary>
     public partial class SettingsControl : UserControl
     {
+        private bool _tuningBuilt;
+        private bool _tuningFilling;
+        private readonly List<(TuningParam param, TextBox valueBox, TextBlock indicator)> _tuningCells =
+            new List<(TuningParam param, TextBox valueBox, TextBlock indicator)>();
+
         /// <summary>Build the tuning bench: one row per tunable parameter,
         /// with Read / Apply / → All / reset controls.</summary>
         private void BuildTuningBench()

@@ -13,6 +13,19 @@ using VectorM5Homing.Conformity;
 namespace VectorM5Homing.UI {
     public partial class SettingsControl : UserControl {
 
+        private DateTime _conformityLastBuiltCheckedAt;
+        private PluginOtaInfo _pluginOtaInfo;
+        private bool _pluginOtaChecking;
+        private bool _pluginOtaAutoChecked;
+
+        /// <summary>"↻ VÉRIFIER MAINTENANT" : relance le contrôle de conformité.</summary>
+        private void OnRunConformity(object sender, RoutedEventArgs e) {
+            if (Plugin == null) return;
+            BtnRunConformity.IsEnabled = false;
+            LblConformityStatus.Text = "Vérification en cours…";
+            Plugin.RunLaunchConformityCheck();
+        }
+
         private void RefreshConformityIfNeeded() {
             if (Plugin == null) return;
 

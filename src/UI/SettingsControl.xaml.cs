@@ -6,7 +6,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using VectorM5HomingPlugin;
+using System.Windows.Threading;
+using VectorM5Homing.SessionStatistics;
 
 namespace VectorM5Homing.UI
 {
@@ -106,6 +107,203 @@ namespace VectorM5Homing.UI
             ("Surge", "Surge", "Surge"),
             ("Traction Loss", "Traction Loss", "Traction Loss"),
         };
+
+        private static readonly FontFamily MonoFont = new FontFamily("Consolas");
+
+        private static readonly string[] DriverGridHeaders = new string[]
+        {
+            "RÔLE", "LIEN", "POS mm", "VIT mm/s", "VIT max", "COUPLE %", "COUPLE max", "COURANT A", "BUS V",
+            "CHARGE %", "T IGBT", "T MOTEUR", "DÉVIATION", "INVERSIONS", "COURSE m", "ANOMALIES", "SANTÉ",
+        };
+
+        public VectorM5HomingPlugin Plugin { get; }
+
+        private bool _suspendUiEvents;
+        private bool _toolsFilling;
+        private bool _heightMoving;
+        private DispatcherTimer _timer;
+        private readonly Dictionary<byte, DriverRowCells> _driverRows = new Dictionary<byte, DriverRowCells>();
+
+        public SettingsControl(VectorM5HomingPlugin plugin)
+        {
+            Plugin = plugin;
+            InitializeComponent();
+            Loaded += OnLoaded;
+            Unloaded += (s, e) => _timer?.Stop();
+        }
+
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            _suspendUiEvents = true;
+            try
+            {
+                var st = Plugin.Settings;
+                RbTyreOff.IsChecked = st.TyreProfile == 0;
+                RbTyreSoft.IsChecked = st.TyreProfile == 1;
+                RbTyreSport.IsChecked = st.TyreProfile == 2;
+                ChkSurgeAdaptive.IsChecked = st.SurgeAdaptiveEnabled;
+                BuildDriversGrid();
+                BuildChartLegend();
+                BuildDriverConfigSection();
+                BuildTuningBench();
+                InitSilenceFields();
+                RebuildConformityList();
+                UpdateToolsPanel();
+            }
+            finally
+            {
+                _suspendUiEvents = false;
+            }
+            AutoCheckPluginOtaOnce();
+            if (_timer == null)
+            {
+                _timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+                _timer.Tick += (s, ev) => { RefreshDriversGrid(); DrawTempChart(); UpdatePollStatus(); RefreshConformityIfNeeded(); };
+            }
+            _timer.Start();
+        }
+
+        /// <summary>Ajoute une ligne horodatée au journal du panneau (et au log de diagnostic si diag).</summary>
+        private void LogLine(string msg, bool diag)
+        {
+            if (TxtLog != null)
+            {
+                TxtLog.AppendText($"{DateTime.Now:HH:mm:ss} {msg}{Environment.NewLine}");
+                TxtLog.ScrollToEnd();
+            }
+            if (diag) VectorM5HomingPlugin.DiagLog("[ui] " + msg);
+        }
+
+        private void UpdatePollStatus()
+        {
+            if (LblPollStatus == null) return;
+            var p = Plugin?.Poller;
+            LblPollStatus.Text = p != null && p.IsRunning
+                ? $"Polling actif — {p.FastCyclesCompleted} cycles, moy. {p.FastCycleAvgMs} ms, max {p.FastCycleMaxMs} ms"
+                : "Polling arrêté";
+        }
+
+        private void OnResetStats(object sender, RoutedEventArgs e)
+        {
+            Plugin?.SessionStats?.ResetAll();
+            LogLine("Statistiques de session remises à zéro.", true);
+        }
+
+        /// <summary>Une ligne par driver activé : en-têtes puis cellules rafraîchies par le timer.</summary>
+        private void BuildDriversGrid()
+        {
+            if (GridDrivers == null || Plugin?.Settings?.Drivers == null) return;
+            GridDrivers.Children.Clear();
+            GridDrivers.RowDefinitions.Clear();
+            GridDrivers.ColumnDefinitions.Clear();
+            _driverRows.Clear();
+            foreach (var h in DriverGridHeaders) GridDrivers.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            GridDrivers.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            for (int c = 0; c < DriverGridHeaders.Length; c++) AddDriverTextCell(0, c, DriverGridHeaders[c], BrushTxt3);
+
+            int row = 1;
+            foreach (var d in Plugin.Settings.Drivers.Where(x => x != null && x.Enabled))
+            {
+                GridDrivers.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                int col = 0;
+                TextBlock Cell(string text = "—") => AddDriverTextCell(row, col++, text, null, TextAlignment.Right);
+                _driverRows[d.SlaveAddress] = new DriverRowCells
+                {
+                    Role = Cell((d.Name ?? "?") + " · @" + d.SlaveAddress), Link = Cell(), Position = Cell(), Speed = Cell(),
+                    SpeedPeak = Cell(), Torque = Cell(), TorquePeak = Cell(), Current = Cell(), BusV = Cell(), Load = Cell(),
+                    TempIgbt = Cell(), TempMotor = Cell(), Deviation = Cell(), Cycles = Cell(), TravelM = Cell(),
+                    Anomalies = Cell(), Health = Cell(),
+                };
+                row++;
+            }
+            RefreshDriversGrid();
+        }
+
+        private void RefreshDriversGrid()
+        {
+            foreach (var kv in _driverRows)
+            {
+                var s = Plugin.SessionStats?.GetStats(kv.Key)?.Snapshot();
+                var c = kv.Value;
+                if (s == null) continue;
+                c.Link.Text = s.IsCommunicating ? "●" : "○";
+                c.Link.Foreground = s.IsCommunicating ? BrushLinkOk : BrushLinkLost;
+                c.Position.Text = s.PositionCurrentMm.ToString("F1");
+                c.Speed.Text = s.SpeedCurrentMmPerSec.ToString("F0");
+                c.SpeedPeak.Text = s.SpeedMaxMmPerSec.ToString("F0");
+                c.Torque.Text = s.TorqueCurrentPct.ToString("F1");
+                c.TorquePeak.Text = s.TorqueMaxPct.ToString("F1");
+                c.Current.Text = s.CurrentRmsAmps.ToString("F1");
+                c.BusV.Text = s.BusVoltageCurrent.ToString("F0");
+                c.Load.Text = s.LoadRatioCurrent.ToString("F0");
+                c.TempIgbt.Text = s.TempDriverCurrent.ToString("F1");
+                c.TempMotor.Text = s.TempMotorCurrent.ToString("F1");
+                c.Deviation.Text = s.DeviationCurrent.ToString();
+                c.Cycles.Text = s.DirectionChangeCount.ToString();
+                c.TravelM.Text = (s.CumulativeTravelMm / 1000.0).ToString("F2");
+                c.Anomalies.Text = s.AnomalyCount.ToString();
+                c.Anomalies.Foreground = s.AnomalyCount > 0 ? BrushAmber : BrushTxt0;
+                c.Health.Text = $"{s.HealthStatus} ({s.HealthScore:F0})";
+                c.Health.Foreground = s.HealthScore >= 75 ? BrushLinkOk : s.HealthScore >= 40 ? BrushAmber : BrushRed;
+            }
+        }
+
+        /// <summary>Légende du graphe de température : une couleur de _chartPalette par driver activé.</summary>
+        private void BuildChartLegend()
+        {
+            if (ChartLegend == null || Plugin?.Settings?.Drivers == null) return;
+            ChartLegend.Children.Clear();
+            int i = 0;
+            foreach (var d in Plugin.Settings.Drivers.Where(x => x != null && x.Enabled))
+            {
+                var item = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 14, 0) };
+                item.Children.Add(new Rectangle { Width = 10, Height = 10, Margin = new Thickness(0, 0, 5, 0),
+                    Fill = new SolidColorBrush(_chartPalette[i++ % _chartPalette.Length]) });
+                item.Children.Add(new TextBlock { Text = d.Name ?? "#" + d.SlaveAddress, Foreground = BrushTxt1, FontSize = 11 });
+                ChartLegend.Children.Add(item);
+            }
+        }
+
+        /// <summary>Courbes de TempDriverHistory (0–100 °C), mêmes couleurs que la légende.</summary>
+        private void DrawTempChart()
+        {
+            if (TempChart == null || Plugin?.SessionStats == null) return;
+            TempChart.Children.Clear();
+            double w = TempChart.ActualWidth, h = TempChart.ActualHeight;
+            int i = 0;
+            foreach (var d in Plugin.Settings.Drivers.Where(x => x != null && x.Enabled))
+            {
+                var color = _chartPalette[i++ % _chartPalette.Length];
+                var stats = Plugin.SessionStats.GetStats(d.SlaveAddress);
+                if (stats == null) continue;
+                List<TemperatureSample> pts;
+                lock (stats.SyncRoot) pts = stats.TempDriverHistory.ToList();
+                var line = new Polyline { Stroke = new SolidColorBrush(color), StrokeThickness = 1.5 };
+                for (int k = 0; k < pts.Count; k++)
+                    line.Points.Add(new Point(pts.Count > 1 ? k * w / (pts.Count - 1) : 0,
+                        h - Math.Max(0, Math.Min(100, pts[k].Value)) / 100.0 * h));
+                TempChart.Children.Add(line);
+            }
+        }
+
+        private void GoToDiag()
+        {
+            if (MainTabs != null) MainTabs.SelectedItem = TabPlugin;
+        }
+
+        private void SetOtaProgress(int done, int total, string text)
+        {
+            FwProgress.Maximum = Math.Max(1, total);
+            FwProgress.Value = done;
+            LblFwStatus.Text = text;
+        }
+
+        private void SetFwStatusText(string text, string brushKey, int progress)
+        {
+            LblFwStatus.Text = text;
+            LblFwStatus.Foreground = (Brush)FindResource(brushKey);
+            FwProgress.Value = progress;
+        }
 
         private void OnOtaBlockProgress(int done, int total)
         {
@@ -257,6 +455,81 @@ namespace VectorM5Homing.UI
                     LblAddrStatus.Foreground = (Brush)FindResource("Red");
                 }
             }
+        }
+
+        private void OnAddrWrite(object sender, RoutedEventArgs e)
+        {
+            WizardWriteAddress();
+        }
+
+        private void OnMaintenanceToggle(object sender, RoutedEventArgs e)
+        {
+            ToggleMaintenanceMode();
+        }
+
+        /// <summary>Motion ON/OFF : session FX de la box.</summary>
+        private async void OnMotionToggle(object sender, RoutedEventArgs e)
+        {
+            if (_toolsFilling || Plugin == null) return;
+            bool want = ChkMotion.IsChecked == true;
+            ChkMotion.IsEnabled = false;
+            LogLine(want ? "Motion : activation…" : "Motion : désactivation…", true);
+            try {
+                await Task.Run(() => {
+                    if (want) {
+                        Plugin.ActivateMotion();
+                        return;
+                    }
+                    Plugin.DeactivateMotion();
+                });
+                LogLine(want ? "✓ Motion actif." : "✓ Motion coupé.", true);
+            } catch (Exception ex) {
+                LogLine("✗ Motion : " + ex.Message, true);
+            }
+            UpdateToolsPanel();
+        }
+
+        /// <summary>Curseur de hauteur : déplace les vérins tenus (un déplacement à la fois).</summary>
+        private async void OnMaintenanceHeightChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            if (_toolsFilling || _heightMoving || Plugin == null || !Plugin.FxSessionActive) return;
+            _heightMoving = true;
+            double cm;
+            do {
+                cm = SldMaintenanceHeight.Value;
+                await Task.Run(() => Plugin.SetMaintenanceHeight(cm));
+            } while (SldMaintenanceHeight.Value != cm && Plugin.FxSessionActive);
+            _heightMoving = false;
+        }
+
+        private void OnHeightUp(object sender, RoutedEventArgs e)
+        {
+            SldMaintenanceHeight.Value += SldMaintenanceHeight.SmallChange;
+        }
+
+        private void OnHeightDown(object sender, RoutedEventArgs e)
+        {
+            SldMaintenanceHeight.Value -= SldMaintenanceHeight.SmallChange;
+        }
+
+        /// <summary>Active les commandes de Motion / maintien selon l'état de la session FX.</summary>
+        private void UpdateToolsPanel()
+        {
+            if (Plugin == null || ChkMaintenance == null) return;
+            bool maintenance = ChkMaintenance.IsChecked == true && Plugin.FxSessionActive;
+            bool motion = Plugin.FxSessionActive && !maintenance;
+            _toolsFilling = true;
+            try {
+                ChkMotion.IsChecked = motion;
+                ChkMotion.IsEnabled = !maintenance;
+                ChkMaintenance.IsChecked = maintenance;
+                ChkMaintenance.IsEnabled = !motion;
+            } finally {
+                _toolsFilling = false;
+            }
+            SldMaintenanceHeight.IsEnabled = maintenance;
+            BtnHeightUp.IsEnabled = maintenance;
+            BtnHeightDown.IsEnabled = maintenance;
         }
 
         // Mode maintien : monte les verins a la hauteur de maintenance ou les redescend.
