@@ -102,7 +102,7 @@ namespace VectorM5Homing
         {
             if (FxSessionActive)
             {
-                try { _fx.Deactivate(DiagLog); } catch (Exception ex) { DiagLog("[fx] arrêt : " + ex.Message); }
+                try { DeactivateMotion(); } catch (Exception ex) { DiagLog("[fx] arrêt : " + ex.Message); }
             }
             _fx?.Dispose();
             _fx = null;

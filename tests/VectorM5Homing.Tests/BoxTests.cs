@@ -15,6 +15,7 @@ namespace VectorM5Homing.Tests
             using var bus = new DriveBus(Ports.Bus(), 2);
             using var box = new FakeBox(Ports.Box());
             using var host = new HostedPlugin(bus.PortName, box.PortName, s => { s.TyreProfile = 2; s.SurgeAdaptiveEnabled = true; });
+            Assert.True(host.SessionFlagsDone());
             Assert.Equal(0x6, host.Plugin.FeatureFlags);
             Assert.False(host.Plugin.ApplyFeatureFlags());
             Assert.Contains("G", box.Commands);
@@ -33,6 +34,7 @@ namespace VectorM5Homing.Tests
             using var box = new FakeBox(Ports.Box());
             new[] { 1000, 2000, 3000, 4000, 5000 }.CopyTo(box.Positions, 0);
             using var host = new HostedPlugin(bus.PortName, box.PortName);
+            Assert.True(host.SessionFlagsDone());
 
             host.Plugin.ActivateMotion();
             Assert.True(host.Plugin.FxSessionActive);
@@ -54,6 +56,7 @@ namespace VectorM5Homing.Tests
             using var bus = new DriveBus(Ports.Bus(), 2);
             using var box = new FakeBox(Ports.Box());
             using var host = new HostedPlugin(bus.PortName, box.PortName, s => s.HeaveStrokeMm = 100);
+            Assert.True(host.SessionFlagsDone());
 
             host.Plugin.StartMaintenance();
             Assert.True(Wait.Until(() => box.Snapshot()[0] == 19660));     // 30 mm / 100 mm de course

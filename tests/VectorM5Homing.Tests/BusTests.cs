@@ -96,7 +96,7 @@ namespace VectorM5Homing.Tests
 
             p.SetSilenceAuto(true);
             Assert.True(host.Plugin.Settings.SilenceAutoEnabled);
-            Thread.Sleep(300);
+            Thread.Sleep(200);
             Assert.True(Stiffness(12));
             Assert.True(Wait.Until(() => Stiffness(9)));
             bus.Drive(3).Set(0x4001, 150);

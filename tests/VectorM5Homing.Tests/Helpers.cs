@@ -45,6 +45,11 @@ namespace VectorM5Homing.Tests
         }
 
         public string Events => File.ReadAllText(Plugin.EventLogger.FilePath);
+        public string Diag => File.Exists(DiagPath) ? File.ReadAllText(DiagPath) : "";
+        private string DiagPath => Path.Combine(Dir, "PluginsData", "V-TRAX", "diag.log");
+
+        /// <summary>Attend la fin de l'envoi des flags de début de session (il partage le port de la box).</summary>
+        public bool SessionFlagsDone() => Wait.Until(() => Diag.Contains("[flags]"));
 
         public void Dispose() => Plugin.End(Manager);
     }

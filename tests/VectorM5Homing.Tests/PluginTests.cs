@@ -24,7 +24,7 @@ namespace VectorM5Homing.Tests
             string saved = File.ReadAllText(Path.Combine(host.Dir, "PluginsData", "Common", "VectorM5HomingPlugin.GeneralSettings.json"));
             Assert.Contains("\"TyreProfile\": 2", saved);
             Assert.Contains("Démarrage du plugin", host.Events);
-            Assert.Contains("[poller] FastLoop démarré.", File.ReadAllText(Path.Combine(host.Dir, "PluginsData", "V-TRAX", "diag.log")));
+            Assert.Contains("[poller] FastLoop démarré.", host.Diag);
         }
     }
 }
