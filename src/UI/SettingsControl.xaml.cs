@@ -146,7 +146,6 @@ namespace VectorM5Homing.UI
                 BuildChartLegend();
                 BuildDriverConfigSection();
                 BuildTuningBench();
-                InitSilenceFields();
                 RebuildConformityList();
                 UpdateToolsPanel();
             }
