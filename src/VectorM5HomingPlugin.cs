@@ -240,7 +240,9 @@ namespace VectorM5Homing
             {
                 try
                 {
-                    Bus.WriteSingleRegister(from, ModbusAddressParam, to);
+                    // L'écho peut manquer si le driver change d'adresse avant de répondre : seule la vérification compte.
+                    try { Bus.WriteSingleRegister(from, ModbusAddressParam, to); }
+                    catch (ModbusException ex) { DiagLog($"[adresse] {from} → {to} : pas d'écho ({ex.Message})"); }
                     Thread.Sleep(100);
                     ModbusRtuClient.ReadU4016(Settings.DriverPort, to, 115200, 400);
                     DiagLog($"[adresse] driver {from} → {to}");

@@ -46,8 +46,7 @@ namespace VectorM5Homing.Tests
 
             host.Plugin.DeactivateMotion();
             Assert.False(host.Plugin.FxSessionActive);
-            Assert.False(box.ServoOn);
-            Assert.Equal(new[] { 0, 0, 0, 0, 5000 }, box.Snapshot().Take(5));
+            Assert.True(Wait.Until(() => !box.ServoOn && box.Snapshot().Take(5).SequenceEqual(new[] { 0, 0, 0, 0, 5000 })));
         }
 
         [Fact]
@@ -73,7 +72,7 @@ namespace VectorM5Homing.Tests
             using var box = new FakeBox(Ports.Box()) { MuteOnQuery = true };
             using var fx = new TeensyFxSession(box.PortName);
             Assert.Throws<InvalidOperationException>(() => fx.Activate(null));
-            Assert.Equal(new[] { "A", "Q", "C" }, box.Commands);
+            Assert.True(Wait.Until(() => box.Commands.SequenceEqual(new[] { "A", "Q", "C" })));
             Assert.False(fx.IsActive);
         }
 

@@ -48,7 +48,7 @@ namespace VectorM5Homing.Tests
             Assert.Equal(1, s.S.DirectionChangeCount);
             Assert.Equal(10.0, s.S.PositionCurrentMm, 6);
 
-            foreach (int torque in new[] { 900, 100, -850 })          // 90 %, 10 %, -85 %
+            foreach (int torque in new[] { 900, 100, -850, 0 })       // 90 %, 10 %, -85 %, repos avant le reset
             {
                 d.Set(0x4003, torque);
                 Assert.True(Wait.Until(() => s.S.TorqueCurrentPct == torque / 10.0));
