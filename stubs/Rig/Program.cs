@@ -3,6 +3,7 @@
 // Usage : Rig <port bus> <port box> [adresses esclaves, par défaut 2,3,4,5,6,7]
 using System;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace Rig
@@ -15,7 +16,7 @@ namespace Rig
             using (var bus = new DriveBus(args[0], slaves))
             using (var box = new FakeBox(args[1]))
             {
-                AppDomain.CurrentDomain.ProcessExit += (s, e) => { bus.Dispose(); box.Dispose(); };
+                using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { bus.Dispose(); box.Dispose(); });
                 Console.WriteLine($"Rig prêt : bus {bus.PortName} (esclaves {string.Join(",", slaves)}), box {box.PortName}");
                 var t0 = DateTime.UtcNow;
                 while (true)
