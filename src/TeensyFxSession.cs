@@ -65,7 +65,7 @@ namespace VectorM5Homing
             OpenPort();
 
             progress?.Invoke("Servo ON ('A')…");
-            WriteRaw(new byte[] { (byte)'A' });
+            try { WriteRaw(new byte[] { (byte)'A' }); } catch { ClosePort(); throw; }
             Thread.Sleep(700);
 
             progress?.Invoke("Lecture position courante…");
@@ -236,7 +236,7 @@ namespace VectorM5Homing
         /// </summary>
         private int[] QueryPositions(int timeoutMs)
         {
-            WriteRaw(new byte[] { (byte)'Q' });
+            try { WriteRaw(new byte[] { (byte)'Q' }); } catch { return null; }
             var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             var sb = new StringBuilder();
             string resp = null;

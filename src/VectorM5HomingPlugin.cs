@@ -79,6 +79,8 @@ namespace VectorM5Homing
 
         private DateTime _lastMotionUtc = DateTime.UtcNow;
         private bool _silenceResting;
+        // Sérialise la commutation de rigidité (poller) et la coupure du mode silence.
+        private readonly object _silenceSync = new object();
 
         private ModbusPortManager Bus => ModbusPortManager.Get(Settings.DriverPort);
 
@@ -128,7 +130,7 @@ namespace VectorM5Homing
             StopPolling();
             Poller = new MultiDriverPoller(Bus, Settings.Drivers);
             Poller.Diagnostic += msg => { if (VerboseLog) DiagLog("[poller] " + msg); };
-            Poller.FastReadingReceived += OnFastReadingForSilence;
+            Poller.FastReadingReceived += r => { lock (_silenceSync) OnFastReadingForSilence(r); };
             SessionStats = new SessionStatsManager(Poller, Settings, EventLogger, Poller.Drivers);
             Poller.Start();
         }
@@ -300,8 +302,14 @@ namespace VectorM5Homing
             _lastMotionUtc = DateTime.UtcNow;
             if (!on)
             {
-                _silenceResting = false;
-                Task.Run(() => WriteStiffnessAll(Settings.SilenceDriveStiffness));
+                Task.Run(() =>
+                {
+                    lock (_silenceSync)
+                    {
+                        _silenceResting = false;
+                        WriteStiffnessAll(Settings.SilenceDriveStiffness);
+                    }
+                });
             }
         }
 

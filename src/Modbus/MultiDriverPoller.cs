@@ -368,7 +368,7 @@ namespace VectorM5Homing.Modbus
 
         // Watchdog de stall FastLoop — passif, il ne touche ni au port ni au poller.
         // Conditions de déclenchement :
-        //   - _fastCycles ne progresse pas pendant ≥ 3 s (FastLoop figé)
+        //   - _fastCycles ne progresse pas pendant ≥ 3 s hors pause (FastLoop figé)
         // Actions :
         //   - Diag avec la dernière op port + durée d'op courante pour identifier
         //     quel call bloquait (DiscardIn / Write / Read / Dispose)
@@ -384,6 +384,12 @@ namespace VectorM5Homing.Modbus
             {
                 SleepCancellable(1000, token);
                 if (token.IsCancellationRequested) return;
+                if (Paused)
+                {
+                    // Pause demandée (flashage) : FastLoop ne cycle pas, ce n'est pas un figement.
+                    lastProgress = DateTime.UtcNow;
+                    continue;
+                }
 
                 long cur = Interlocked.Read(ref _fastCycles);
                 if (cur != lastCount)

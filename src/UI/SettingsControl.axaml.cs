@@ -200,6 +200,14 @@ namespace VectorM5Homing.UI
             }
             catch { }
 
+            int fails = _wizPlan.Count(x => !x.Ok);
+            if (WizWriteStatus != null)
+            {
+                WizWriteStatus.Text = fails == 0
+                    ? $"✓ {_wizPlan.Count} paramètre(s) écrit(s)."
+                    : $"⚠ {fails} paramètre(s) non écrit(s) — Réessayer.";
+                WizWriteStatus.Foreground = (Brush)FindResource(fails == 0 ? "Green" : "Amber");
+            }
             if (BtnWizToReboot != null) BtnWizToReboot.IsEnabled = true;
         }
 

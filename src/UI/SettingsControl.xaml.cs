@@ -454,6 +454,9 @@ namespace VectorM5Homing.UI
                     LblAddrStatus.Foreground = (Brush)FindResource("Red");
                 }
             }
+            if (BtnAddrWrite != null) {
+                BtnAddrWrite.IsEnabled = _addrDetected != 0;
+            }
         }
 
         private void OnAddrWrite(object sender, RoutedEventArgs e)
@@ -494,10 +497,14 @@ namespace VectorM5Homing.UI
             if (_toolsFilling || _heightMoving || Plugin == null || !Plugin.FxSessionActive) return;
             _heightMoving = true;
             double cm;
-            do {
-                cm = SldMaintenanceHeight.Value;
-                await Task.Run(() => Plugin.SetMaintenanceHeight(cm));
-            } while (SldMaintenanceHeight.Value != cm && Plugin.FxSessionActive);
+            try {
+                do {
+                    cm = SldMaintenanceHeight.Value;
+                    await Task.Run(() => Plugin.SetMaintenanceHeight(cm));
+                } while (SldMaintenanceHeight.Value != cm && Plugin.FxSessionActive);
+            } catch (Exception ex) {
+                LogLine("✗ Mode maintien : " + ex.Message, true);
+            }
             _heightMoving = false;
         }
 
