@@ -210,14 +210,12 @@ namespace VectorM5Homing
             int total = Math.Max(1, (int)(RampDurationS * RampRateHz));
             int tickMs = Math.Max(1, (int)Math.Round(1000.0 / RampRateHz));
 
-            int[] curStart = new int[] { startHeaves[0], startHeaves[1], startHeaves[2], startHeaves[3] };
-
             for (int step = 0; step <= total; step++)
             {
                 double t = (double)step / total;
                 int[] heaves = new int[4];
                 for (int i = 0; i < 4; i++)
-                    heaves[i] = (int)Math.Round(curStart[i] + (targetPos - curStart[i]) * t);
+                    heaves[i] = (int)Math.Round(startHeaves[i] + (targetPos - startHeaves[i]) * t);
 
                 lock (_targetLock)
                 {
@@ -251,7 +249,7 @@ namespace VectorM5Homing
                 for (int i = 0; i < read; i++)
                 {
                     byte b = chunk[i];
-                    if (b == (byte)'\n' || b == (byte)'\r')
+                    if (b == '\n' || b == '\r')
                     {
                         if (sb.Length > 0)
                         {

@@ -72,7 +72,7 @@ namespace VectorM5Homing
                     for (int i = 0; i < read; i++)
                     {
                         byte b = chunk[i];
-                        if (b == (byte)'\n' || b == (byte)'\r')
+                        if (b == '\n' || b == '\r')
                         {
                             if (sb.Length > 0)
                             {
@@ -190,7 +190,7 @@ namespace VectorM5Homing
                     catch { /* erreur de lecture ignoree, on retente jusqu'a deadline */ }
                     string cur = sb.ToString();
                     if (cur.IndexOf("LOCK", StringComparison.OrdinalIgnoreCase) >= 0) break;
-                    System.Threading.Thread.Sleep(30);
+                    Thread.Sleep(30);
                 }
                 return sb.ToString().Trim();
             }
@@ -225,7 +225,7 @@ namespace VectorM5Homing
                     for (int i = 0; i < read; i++)
                     {
                         byte b = chunk[i];
-                        if (b == (byte)'\n' || b == (byte)'\r')
+                        if (b == '\n' || b == '\r')
                         {
                             if (sb.Length > 0)
                             {
@@ -274,7 +274,7 @@ namespace VectorM5Homing
                     for (int i = 0; i < read; i++)
                     {
                         byte b = chunk[i];
-                        if (b == (byte)'\n' || b == (byte)'\r') { ended = true; break; }
+                        if (b == '\n' || b == '\r') { ended = true; break; }
                         sb.Append((char)b);
                     }
                     if (ended) break;

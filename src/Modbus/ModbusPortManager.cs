@@ -14,7 +14,7 @@ namespace VectorM5Homing.Modbus
     /// <remarks>
     /// <para>
     /// <b>Singleton par portName.</b> Avant le
-    /// v1.0.23, la créatn d'un manager par poller causait
+    /// v1.0.23, la création d'un manager par poller causait
     /// des <c>UnauthorizedAccessException</c> récurrents :
     /// fast tenait le port, slow tentait <c>Open()</c> → refus.
     /// Désormais :

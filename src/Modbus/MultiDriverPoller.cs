@@ -81,7 +81,7 @@ namespace VectorM5Homing.Modbus
             get
             {
                 if (ActiveFaultCode == 0) return null;
-                                var hex = ActiveFaultCode.ToString("X3");
+                var hex = ActiveFaultCode.ToString("X3");
                 return "Er" + hex.Substring(0, 2) + "." + hex.Substring(2, 1);
             }
         }
@@ -288,7 +288,7 @@ namespace VectorM5Homing.Modbus
                         continue;
                     }
 
-                    var sw = DateTime.UtcNow;
+                    var cycleStart = DateTime.UtcNow;
                     foreach (var drv in _drivers)
                     {
                         if (token.IsCancellationRequested) return;
@@ -296,7 +296,7 @@ namespace VectorM5Homing.Modbus
                     }
 
                     // Diagnostic — pour repérage cycle-time vs intervalle cible.
-                    var cycleMs = (int)(DateTime.UtcNow - sw).TotalMilliseconds;
+                    var cycleMs = (int)(DateTime.UtcNow - cycleStart).TotalMilliseconds;
                     Interlocked.Increment(ref _fastCycles);
                     Interlocked.Add(ref _fastSumMs, cycleMs);
                     var prevMax = Interlocked.Read(ref _fastMaxMs);
@@ -488,7 +488,7 @@ namespace VectorM5Homing.Modbus
                 {
                     // Stagger retry by 4 cycles per slave (mod 8) so dead drivers
                     // don't all reprobe on the same cycle.
-                    var stagger = (int)((drv.SlaveAddress % 8) * 4);
+                    var stagger = (drv.SlaveAddress % 8) * 4;
                     health.ResumeAtFastCycle = now + BackoffCycles + stagger;
                     if (!health.IsOffline)
                     {

@@ -99,7 +99,7 @@ namespace VectorM5Homing.SessionStatistics
         {
             lock (SyncRoot)
             {
-                var clone = new VerinSessionStats
+                return new VerinSessionStats
                 {
                     DriverAddress = DriverAddress,
                     VerinName = VerinName,
@@ -160,7 +160,6 @@ namespace VectorM5Homing.SessionStatistics
                     CommLostCount = CommLostCount,
                     LastCommLostTime = LastCommLostTime
                 };
-                return clone;
             }
         }
 

@@ -193,7 +193,7 @@ namespace VectorM5Homing.UI
 
             try
             {
-                _wizCts = new System.Threading.CancellationTokenSource();
+                _wizCts = new CancellationTokenSource();
                 await Plugin.RunDriverSetup(remaining,
                     (done, total) => Dispatcher.BeginInvoke(new Action(() => SetWizProgress(done, total))),
                     _wizCts.Token);

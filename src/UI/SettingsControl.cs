@@ -540,13 +540,11 @@ namespace VectorM5Homing.UI {
                 if (BtnUpdatePlugin != null) BtnUpdatePlugin.IsEnabled = true;
             } catch (Exception ex) {
                 var msg = (ex is UnauthorizedAccessException
-                        || (ex.Message ?? "").IndexOf("denied", System.StringComparison.OrdinalIgnoreCase) >= 0
-                        || (ex.Message ?? "").IndexOf("refusé", System.StringComparison.OrdinalIgnoreCase) >= 0)
+                        || (ex.Message ?? "").IndexOf("denied", StringComparison.OrdinalIgnoreCase) >= 0
+                        || (ex.Message ?? "").IndexOf("refusé", StringComparison.OrdinalIgnoreCase) >= 0)
                     ? "\n\nLe fichier de mise à jour n'a pas pu être écrit, probablement retenu par un antivirus ou par une tentative précédente.\n\n"
                       + "Fermez SimHub, supprimez ce dossier, puis réessayez :\n"
-                      + System.IO.Path.Combine(
-                            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                            "V-TRAX", "update")
+                      + PluginOta.UpdateFolder
                     : "";
                 MessageBox.Show("Échec de la mise à jour : " + ex.Message + msg,
                     "Mise à jour du plugin", MessageBoxButton.OK, MessageBoxImage.Error);

@@ -403,9 +403,8 @@ namespace VectorM5Homing.UI
             }
 
             var option = WizAxisOptions.FirstOrDefault(o => o.Label == roleLabel);
-            string label = roleLabel;
             if (LblAddrStatus != null) {
-                LblAddrStatus.Text = "Enregistrement de « " + label + " »…";
+                LblAddrStatus.Text = "Enregistrement de « " + roleLabel + " »…";
                 LblAddrStatus.Foreground = (Brush)FindResource("Txt2");
             }
             if (BtnAddrWrite != null) {
@@ -433,8 +432,8 @@ namespace VectorM5Homing.UI
                     bool allDone = _wizAddrTarget > 0 && _wizAddressed.Count >= _wizAddrTarget;
                     if (LblAddrStatus != null) {
                         LblAddrStatus.Text = allDone
-                            ? "✓ « " + label + " » enregistré. Tous les vérins sont faits."
-                            : "✓ « " + label + " » enregistré.";
+                            ? "✓ « " + roleLabel + " » enregistré. Tous les vérins sont faits."
+                            : "✓ « " + roleLabel + " » enregistré.";
                         LblAddrStatus.Foreground = (Brush)FindResource("Green");
                     }
                     if (LblAddrDetected != null) {
@@ -548,7 +547,7 @@ namespace VectorM5Homing.UI
                 ChkMaintenance.IsEnabled = false;
             }
             LogLine(want
-                ? string.Format("Mode maintien : montée à {0:F0} cm…", 3.0)
+                ? string.Format("Mode maintien : montée à {0:F0} cm…", VectorM5HomingPlugin.MaintenanceHeightCm)
                 : "Mode maintien coupé : descente des vérins…", true);
 
             try {
@@ -563,7 +562,7 @@ namespace VectorM5Homing.UI
                 if (want && SldMaintenanceHeight != null) {
                     _toolsFilling = true;
                     try {
-                        SldMaintenanceHeight.Value = 3.0;
+                        SldMaintenanceHeight.Value = VectorM5HomingPlugin.MaintenanceHeightCm;
                     } finally {
                         _toolsFilling = false;
                     }
