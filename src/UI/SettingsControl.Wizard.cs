@@ -157,12 +157,18 @@ namespace VectorM5Homing.UI
                     (done, total) => Dispatcher.BeginInvoke(new Action(() => SetWizProgress(done, total))),
                     _wizCts.Token);
             } catch { }
+            ShowWizWriteResult();
+            BtnWizToReboot.IsEnabled = true;
+        }
+
+        // Résultat de l'écriture du plan (écriture ou nouvel essai).
+        private void ShowWizWriteResult()
+        {
             int fails = _wizPlan.Count(x => !x.Ok);
             WizWriteStatus.Text = fails == 0
                 ? $"✓ {_wizPlan.Count} paramètre(s) écrit(s)."
                 : $"⚠ {fails} paramètre(s) non écrit(s) — Réessayer.";
             WizWriteStatus.Foreground = (Brush)FindResource(fails == 0 ? "Green" : "Amber");
-            BtnWizToReboot.IsEnabled = true;
         }
 
         private void OnWizCancel(object sender, RoutedEventArgs e)
@@ -200,14 +206,7 @@ namespace VectorM5Homing.UI
             }
             catch { }
 
-            int fails = _wizPlan.Count(x => !x.Ok);
-            if (WizWriteStatus != null)
-            {
-                WizWriteStatus.Text = fails == 0
-                    ? $"✓ {_wizPlan.Count} paramètre(s) écrit(s)."
-                    : $"⚠ {fails} paramètre(s) non écrit(s) — Réessayer.";
-                WizWriteStatus.Foreground = (Brush)FindResource(fails == 0 ? "Green" : "Amber");
-            }
+            if (WizWriteStatus != null) ShowWizWriteResult();
             if (BtnWizToReboot != null) BtnWizToReboot.IsEnabled = true;
         }
 
